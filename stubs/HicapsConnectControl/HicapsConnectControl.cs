@@ -130,9 +130,8 @@ namespace HicapsConnectControl
             response.MedicareClaimDetailsStr = request.Lines.Select(line =>
             {
                 int fee = Cents(line.Fee);
-                return (Pad(line.ItemNumber, 6) + line.DateOfService.ToString("ddMMyyyy") + fee.ToString("D6") + Pad(line.ItemOverrideCode, 3)
-                        + Cents(line.PatientContribution).ToString("D6")).PadRight(45)
-                       + (fee * percent / 100).ToString("D6") + Pad("00", 4) + "000000";
+                return (Pad(line.ItemNumber, 6) + line.DateOfService.ToString("ddMMyyyy") + Number(fee, 6) + Pad(line.ItemOverrideCode, 3)
+                        + Number(Cents(line.PatientContribution), 6)).PadRight(45) + Number(fee * percent / 100, 6) + Pad("00", 4) + Number(0, 6);
             }).ToArray();
             response.AcceptanceTypeCde = "A";
             response.AssessmentErrorCde = "";
@@ -288,7 +287,7 @@ namespace HicapsConnectControl
 
         private static string ClaimRow(string patientId, string itemNumber, string bodyPart, DateTime date, int fee, int benefit)
         {
-            return Pad(patientId, 2) + Pad(itemNumber, 4) + Pad(bodyPart, 2) + date.ToString("ddMM") + fee.ToString("D6") + benefit.ToString("D6") + "00";
+            return Pad(patientId, 2) + Pad(itemNumber, 4) + Pad(bodyPart, 2) + date.ToString("ddMM") + Number(fee, 6) + Number(benefit, 6) + "00";
         }
 
         private static void Keep(XElement terminal, BaseResponse response)
@@ -318,6 +317,11 @@ namespace HicapsConnectControl
         private static int Cents(decimal amount)
         {
             return (int)Math.Round(amount * 100);
+        }
+
+        private static string Number(int value, int width)
+        {
+            return value.ToString().PadLeft(width);
         }
 
         private static string Amount(decimal amount)
