@@ -1,6 +1,8 @@
 // Stand-in for the Fleck WebSocket server library: a wss/ws server on websocket-sharp that hands each
 // connection to the Start callback and its text messages to the connection's OnMessage.
 using System;
+using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using WebSocketSharp;
@@ -32,6 +34,11 @@ namespace Fleck
             }
             m_server.AddWebSocketService<Behavior>("/", behavior => config(behavior.Connection));
             m_server.Start();
+            // A connection that the server ends is reset rather than left closing: Mono lists a closing connection's
+            // port among the listeners, so the connector's next start would take the port for taken. Accepted
+            // connections inherit this from the listening socket.
+            TcpListener listener = (TcpListener)typeof(WebSocketSharp.Server.WebSocketServer).GetField("_listener", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m_server);
+            listener.Server.LingerState = new LingerOption(true, 0);
         }
 
         public void Dispose()
