@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading;
 using Microsoft.Win32;
 using Seldevo.Infrastructure;
+using TelviLia.Utils;
 using Xunit;
 
 namespace Tests
@@ -18,6 +19,7 @@ namespace Tests
         [Fact]
         public void FirstStart_CreatesCertificatesAndPortAndServesWss_ASecondStartFindsThePortTaken()
         {
+            ServiceHandler.Stop();
             RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).DeleteSubKeyTree(@"Software\Seldevo", false);
             Machine.RemoveTorvovelCertificates();
 
