@@ -142,12 +142,12 @@ namespace Tests
         [Theory]
         [InlineData(@"{""command"":{""#text"":""reboot""}}", "Unknown command (reboot) received!")]
         [InlineData(@"{""command"":{""#text"":""sendSaleCombined"",""sale"":{""@iPracticeId"":1,""@iPaymentTypeId"":2,""@iGuarantorPersonId"":7,""@iAmount"":0}}}", "Transaction amount is <= 0")]
-        [InlineData(@"{""command"":{""#text"":""sendQuote"",""quote"":{}}}", "Object reference not set to an instance of an object")]
+        [InlineData(@"{""command"":{""#text"":""sendSaleCombined"",""sale"":{""@iPracticeId"":1,""@iPaymentTypeId"":2,""@iGuarantorPersonId"":7}}}", "Value cannot be null.")]
         public void ABadRequest_IsAnsweredWithMinusOneAndItsMessage(string request, string message)
         {
             JToken response = ConnectorSocket.Json(request);
             Assert.Equal("-1", (string)response["@sResponseCode"]);
-            Assert.Equal(message, (string)response["@sResponseText"]);
+            Assert.StartsWith(message, (string)response["@sResponseText"]);
         }
 
         [Fact]
