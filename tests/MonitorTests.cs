@@ -47,7 +47,7 @@ namespace Tests
         }
 
         [Fact]
-        public void MainWindow_ShowsTheServiceStatusAndVersion_ThroughStartRestartStopAndMinimize()
+        public void MainWindow_ShowsTheServiceStatusAndVersion_ThroughStartRestartStopMinimizeAndRestore()
         {
             ServiceHandler.Stop();
             Machine.RemoveTorvovelCertificates();
@@ -79,6 +79,12 @@ namespace Tests
                 PumpUntil(() => tray.Visible);
                 Assert.True(tray.Visible);
                 Assert.False(form.Visible);
+
+                typeof(ServiceMonitorMainForm).GetMethod("TrayIcon_MouseDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Invoke(form, new object[] { tray, new MouseEventArgs(MouseButtons.Left, 2, 0, 0, 0) });
+                PumpUntil(() => form.WindowState == FormWindowState.Normal);
+                Assert.True(form.Visible);
+                Assert.False(tray.Visible);
             }
         }
 

@@ -71,7 +71,8 @@ namespace TelviLia
 
         private void ServiceMonitorMainForm_Resize(object sender, EventArgs e)
         {
-            if (WindowState == FormWindowState.Minimized)
+            // While the tray icon shows, the window is being restored from it and stays shown.
+            if (WindowState == FormWindowState.Minimized && !TrayIcon.Visible)
             {
                 Hide();
                 TrayIcon.Visible = true;
