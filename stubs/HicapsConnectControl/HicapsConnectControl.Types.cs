@@ -57,7 +57,6 @@ namespace HicapsConnectControl
         public class QuoteRequest : BaseRequest
         {
             internal readonly List<ClaimLine> Lines = new List<ClaimLine>();
-            internal readonly Dictionary<string, string> PatientNames = new Dictionary<string, string>();
 
             public bool PrintReceiptOnTerminal { get; set; }
             public string ProviderNumberId { get; set; }
@@ -68,9 +67,11 @@ namespace HicapsConnectControl
                 Lines.Add(new ClaimLine { PatientId = patientId, ItemNumber = itemNumber, BodyPart = bodyPart, DateOfService = dateOfService, Fee = fee });
             }
 
+            /// <summary>
+            /// A patient's name would only be printed on the terminal's receipt, which the simulated terminals do not print.
+            /// </summary>
             public void addPatientName(string patientId, string patientName)
             {
-                PatientNames[patientId] = patientName;
             }
         }
 

@@ -18,11 +18,11 @@ namespace HicapsConnectControl
         private static readonly Dictionary<string, List<BaseResponse>> Kept = new Dictionary<string, List<BaseResponse>>();
         private static int s_sequence = 0;
 
-        private bool m_displayStatusWindow = true;
-
+        /// <summary>
+        /// The simulated terminals have no status window to show or hide.
+        /// </summary>
         public void DisplayStatusWindow(bool display)
         {
-            m_displayStatusWindow = display;
         }
 
         public string[] getTerminalList()
