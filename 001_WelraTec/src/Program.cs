@@ -28,12 +28,10 @@ namespace WelraTec
         {
             try
             {
-                int id = 0;
                 Process[] processes = Process.GetProcessesByName("Seldevo");
-                // Only the first matching process is killed. With none running, the index throws
-                // and the empty catch swallows it.
-                id = processes[0].Id;
-                Process.GetProcessById(id).Kill();
+                // Every matching process is killed; a kill that fails is swallowed by the empty catch.
+                foreach(Process process in processes)
+                    process.Kill();
             }
             catch(Exception ex)
             {}
@@ -61,7 +59,15 @@ namespace WelraTec
             // click-once app stored there.
             string pathToWork = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Apps\2.0";
             if (Directory.Exists(pathToWork))
-                Directory.Delete(pathToWork, true);
+            {
+                // A file that another app keeps open stops the delete, but not the later steps.
+                try
+                {
+                    Directory.Delete(pathToWork, true);
+                }
+                catch(IOException ex)
+                {}
+            }
         }
         [System.Obsolete]
         private static void CertificateEraser()
@@ -98,7 +104,7 @@ namespace WelraTec
             // uninstaller; the view is chosen to match the OS bitness.
             RegistryKey localMachine = (Environment.Is64BitOperatingSystem) ? RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64) : RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32);
             localMachine = localMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall");
-            string[] sk = localMachine.GetSubKeyNames();
+            string[] sk = localMachine?.GetSubKeyNames() ?? new string[0];
             if(sk.Length !=0)
             {
                 foreach(var subkey in sk)
