@@ -59,15 +59,17 @@ namespace Tests
         [Fact]
         public void SendClaimCombined_SpreadsTheBonusOverTheAppointmentsGaps()
         {
-            JToken claim = Claim(@"{""@iAppointmentId"":11,""@sPatientNumber"":""01"",""proc"":[{""@iProcedureId"":1,""@iItemNumber"":""0011"",""@iToothNumber"":"""",""@iFee"":10000,""@sDate"":""2026-12-14""}]},
+            JToken claim = Claim(@"{""@iAppointmentId"":10,""@sPatientNumber"":""01"",""proc"":[{""@iProcedureId"":3,""@iItemNumber"":""0012"",""@iToothNumber"":"""",""@iFee"":0,""@sDate"":""2026-12-14""}]},
+                {""@iAppointmentId"":11,""@sPatientNumber"":""01"",""proc"":[{""@iProcedureId"":1,""@iItemNumber"":""0011"",""@iToothNumber"":"""",""@iFee"":10000,""@sDate"":""2026-12-14""}]},
                 {""@iAppointmentId"":12,""@sPatientNumber"":""02"",""proc"":{""@iProcedureId"":2,""@iItemNumber"":""0114"",""@iToothNumber"":""11"",""@iFee"":20000,""@sDate"":""2026-12-14""}}", 30000)["claim"];
 
             Assert.Equal("00", (string)claim["@sResponseCode"]);
             Assert.Equal(155m, (decimal)claim["@dBenefitAmount"]);
             JToken appointments = claim["appointments"]["appointment"];
-            Assert.Equal(new uint[] { 5000, 500 }, appointments[0]["procedure"].Select(p => (uint)p["@iBenefit"]));
-            Assert.Equal(5500u, (uint)appointments[0]["@iBenefitAmount"]);
-            Assert.Equal(10000u, (uint)appointments[1]["@iBenefitAmount"]);
+            Assert.Single(appointments[0]["procedure"]);
+            Assert.Equal(new uint[] { 5000, 500 }, appointments[1]["procedure"].Select(p => (uint)p["@iBenefit"]));
+            Assert.Equal(5500u, (uint)appointments[1]["@iBenefitAmount"]);
+            Assert.Equal(10000u, (uint)appointments[2]["@iBenefitAmount"]);
         }
 
         [Fact]

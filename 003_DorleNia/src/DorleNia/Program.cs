@@ -51,7 +51,7 @@ namespace DorleNia
             var key = hklm.OpenSubKey(registryPath, true);
             if (key != null)
             {
-                return Convert.ToInt32(key.GetValue("Port"));
+                return Convert.ToInt32(key.GetValue("Port", defaultPort));
             }
             else
             {

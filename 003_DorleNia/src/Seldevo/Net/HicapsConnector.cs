@@ -392,6 +392,9 @@ namespace Seldevo.Net
                                             }
 
                                             uint l_uAppointmentGap = l_uAppointmentFee - l_uAppointmentBenefit;
+                                            if (l_uAppointmentGap == 0)
+                                                continue;
+
                                             uint l_uBonusBenefit = 0;
                                             if (l_uAppointmentGap > l_uRemainingBenefit)
                                             {
