@@ -1,8 +1,10 @@
 using System;
 using System.Linq;
 using System.Reflection;
+using System.ServiceProcess;
 using System.Threading;
 using System.Windows.Forms;
+using System.Xml.Linq;
 using TelviLia;
 using TelviLia.Utils;
 using WelvoTra;
@@ -20,9 +22,9 @@ namespace Tests
         }
 
         /// <summary>
-        /// Clicks the button and gives the text of the message box that the click shows, closing it.
+        /// Runs the action and gives the text of the message box that it shows, closing it.
         /// </summary>
-        static string ClickAndCloseMessageBox(Button button)
+        static string CloseMessageBox(Action action)
         {
             string shown = null;
             using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 200 })
@@ -41,8 +43,33 @@ namespace Tests
                     }
                 };
                 timer.Start();
-                button.PerformClick();
+                action();
             }
+            return shown;
+        }
+
+        /// <summary>
+        /// As CloseMessageBox, on a thread of its own, whose message queue takes the quit that Application.Exit posts.
+        /// </summary>
+        static string CloseMessageBoxOnOwnThread(Action action)
+        {
+            string shown = null;
+            Exception thrown = null;
+            Thread thread = new Thread(() =>
+            {
+                try
+                {
+                    shown = CloseMessageBox(action);
+                }
+                catch (Exception e)
+                {
+                    thrown = e;
+                }
+            });
+            thread.Start();
+            thread.Join();
+            if (thrown != null)
+                throw thrown;
             return shown;
         }
 
@@ -88,6 +115,30 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void ServiceHandler_AServiceThatIsNotInstalledIsNeitherRunningNorStoppedNorStarted()
+        {
+            FieldInfo controller = typeof(ServiceHandler).GetField("serviceController", BindingFlags.NonPublic | BindingFlags.Static);
+            object installed = controller.GetValue(null);
+            XElement services = (XElement)typeof(ServiceController).GetField("Services", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            XElement service = services.Element("service");
+            service.Remove();
+            controller.SetValue(null, new ServiceController("Seldevo ServiceApp"));
+            try
+            {
+                bool stopped = true, started = true;
+                Assert.StartsWith("Dradavia Windows Service is unavailable.", CloseMessageBoxOnOwnThread(() => stopped = ServiceHandler.Stop()));
+                Assert.StartsWith("Dradavia Windows Service is unavailable.", CloseMessageBoxOnOwnThread(() => started = ServiceHandler.Start()));
+                Assert.False(stopped);
+                Assert.False(started);
+            }
+            finally
+            {
+                services.Add(service);
+                controller.SetValue(null, installed);
+            }
+        }
+
         [Theory]
         [InlineData(FormWindowState.Normal, 1, "REQUESTED", "Not connected!")]
         [InlineData(FormWindowState.Normal, 2, "CONN  LOST", "Not connected!")]
@@ -119,8 +170,8 @@ namespace Tests
 
                 ((Button)form.Controls["RefreshButton"]).PerformClick();
                 Assert.Equal(new object[] { "TERM0001", "TERM0002" }, terminals.Items.Cast<object>());
-                Assert.Equal("No Terminal Selected", ClickAndCloseMessageBox(test));
-                Assert.Equal("No Terminal Selected", ClickAndCloseMessageBox(providers));
+                Assert.Equal("No Terminal Selected", CloseMessageBox(test.PerformClick));
+                Assert.Equal("No Terminal Selected", CloseMessageBox(providers.PerformClick));
 
                 terminals.SelectedIndex = 0;
                 test.PerformClick();
@@ -133,6 +184,15 @@ namespace Tests
                 test.PerformClick();
                 Assert.Equal("ResponseCode = TO\r\nResponseText = Transaction Timed Out\r\n\r\n", dialog.Text);
             }
+        }
+
+        [Fact]
+        public void ParsedResponses_ShowAResponseWithoutText()
+        {
+            Assert.StartsWith("ResponseCode = EN\r\nResponseText = \r\n\r\nMerchant Id = \r\n",
+                HicapsInteractionHandler.parseTerminalTest(new HicapsConnectControl.HicapsConnectControl.TerminalTestResponse { ResponseCode = "EN" }));
+            Assert.Equal("ResponseCode = EN\r\nResponseText = \r\n\r\n",
+                HicapsInteractionHandler.parse(new HicapsConnectControl.HicapsConnectControl.AllProviderListResponse { ResponseCode = "EN" }));
         }
 
         [Fact]

@@ -1,7 +1,8 @@
 // Stand-in for the Windows service manager behind System.ServiceProcess.ServiceController, which Mono does not
 // implement on Linux: only the members that the monitor's ServiceHandler calls. The services and the programs they
 // run come from services.xml beside the program. A service is Running while a process of its program is alive;
-// Start runs the program under Mono and Stop ends its processes.
+// Start runs the program under Mono and Stop ends its processes. A service that services.xml does not name is not
+// installed: its Status, Start and Stop throw, as Windows' do.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -26,8 +27,8 @@ namespace System.ServiceProcess
         public ServiceController(string name)
         {
             ServiceName = name;
-            string program = (string)Services.Elements("service").First(s => (string)s.Attribute("name") == name).Attribute("program");
-            for (string folder = AppDomain.CurrentDomain.BaseDirectory; folder != null && m_program == null; folder = Path.GetDirectoryName(folder.TrimEnd('/')))
+            string program = (string)Services.Elements("service").FirstOrDefault(s => (string)s.Attribute("name") == name)?.Attribute("program");
+            for (string folder = AppDomain.CurrentDomain.BaseDirectory; program != null && folder != null && m_program == null; folder = Path.GetDirectoryName(folder.TrimEnd('/')))
             {
                 if (File.Exists(Path.Combine(folder, program)))
                     m_program = Path.Combine(folder, program);
@@ -49,7 +50,7 @@ namespace System.ServiceProcess
 
         public void Start()
         {
-            Process.Start(new ProcessStartInfo("mono", "\"" + m_program + "\"") { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(m_program) });
+            Process.Start(new ProcessStartInfo("mono", "\"" + Program + "\"") { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(m_program) });
         }
 
         public void Stop()
@@ -64,12 +65,14 @@ namespace System.ServiceProcess
                 Thread.Sleep(250);
         }
 
+        private string Program => m_program ?? throw new InvalidOperationException("Service " + ServiceName + " was not found on computer '.'.");
+
         /// <summary>
         /// The ids of the processes that run a program of this service's file name, read from /proc.
         /// </summary>
         private int[] Processes()
         {
-            string fileName = Path.GetFileName(m_program);
+            string fileName = Path.GetFileName(Program);
             return Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(id => id.All(char.IsDigit)).Where(id =>
             {
                 try

@@ -55,14 +55,14 @@ namespace WelvoTra
             {
                     try
                     {
-                        // This text stays in the dialog window if the test throws, because it is
-                        // only replaced once a response has been parsed.
+                        // This text is replaced by the parsed response, or by the timeout's message.
                         TerminalDialogWindow.Text = "Sending TerminalTest request to " + ListOfAllTerminals.SelectedItem.ToString();
                         HicapsConnectControl.HicapsConnectControl.TerminalTestResponse testResponse = HicapsInteractionHandler.TerminalTest(ListOfAllTerminals.SelectedItem.ToString());
                         TerminalDialogWindow.Text = HicapsInteractionHandler.parseTerminalTest(testResponse);
                     }
-                    catch (System.TimeoutException)
+                    catch (System.TimeoutException ex)
                     {
+                        TerminalDialogWindow.Text = ex.Message;
                     }
             }
         }
@@ -82,13 +82,14 @@ namespace WelvoTra
             {
                 try
                 {
-                    // Clearing first means a timeout caught below leaves the window empty rather
-                    // than showing an earlier result.
+                    // Clearing first means a timeout caught below shows its message rather than an
+                    // earlier result.
                     TerminalDialogWindow.Clear();
                     TerminalDialogWindow.Text = HicapsInteractionHandler.GetAllProvidersList(ListOfAllTerminals.SelectedItem.ToString());
                 }
-                catch (TimeoutException)
+                catch (TimeoutException ex)
                 {
+                    TerminalDialogWindow.Text = ex.Message;
                 }
             }
 

@@ -18,7 +18,7 @@ namespace TelviLia.Utils
         {
             serviceController.Refresh();
 
-            if (!IsServiceRunning())
+            if (!IsServiceRunning() && IsServiceExists())
             {
                 serviceController.Start();
                 serviceController.WaitForStatus(ServiceControllerStatus.Running);
@@ -71,11 +71,11 @@ namespace TelviLia.Utils
             catch (Exception)
             {
                 // On any failure reading the status, the user is warned and Application.Exit is
-                // requested, but execution continues and the method returns true, so callers still
-                // treat the service as running.
+                // requested; the service counts as not running.
                 MessageBox.Show("Dradavia Windows Service is unavailable. Have nothing to monitor. Press OK to close this app."
                     , "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 Application.Exit();
+                return false;
             }
             return true;
         }

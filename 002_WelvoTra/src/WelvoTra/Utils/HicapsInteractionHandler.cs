@@ -51,9 +51,7 @@ namespace WelvoTra.Utils
                 .AppendFormat("ResponseText = {0}\r\n\r\n", 
                 (response.ResponseText ?? String.Empty).Trim());
 
-             // Unlike the ?? guards above, this comparison calls Trim on ResponseText directly, so
-             // a null ResponseText throws here.
-             if (!(response.ResponseText.Trim()).Equals("Transaction Timed Out", StringComparison.InvariantCultureIgnoreCase)) {
+             if (!(response.ResponseText ?? String.Empty).Trim().Equals("Transaction Timed Out", StringComparison.InvariantCultureIgnoreCase)) {
                    testResponseAggregator
                     .AppendFormat("Merchant Id = {0}\r\n", 
                     (response.MerchantId ?? String.Empty).Trim())
@@ -79,7 +77,7 @@ namespace WelvoTra.Utils
                 .AppendFormat("ResponseText = {0}\r\n\r\n",
                 (response.ResponseText ?? String.Empty).Trim());
 
-            if (!(response.ResponseText.Trim()).Equals("Transaction Timed Out", StringComparison.InvariantCultureIgnoreCase))
+            if (!(response.ResponseText ?? String.Empty).Trim().Equals("Transaction Timed Out", StringComparison.InvariantCultureIgnoreCase))
             {
                 // A row shorter than 46 characters makes Substring throw and aborts the whole
                 // list.
@@ -110,7 +108,7 @@ namespace WelvoTra.Utils
             }
             else {
                 foreach (var terminal in listOfAvailableTerminals) {
-                    if (TerminalTest(terminal).ResponseCode.Trim() == "00")
+                    if ((TerminalTest(terminal).ResponseCode ?? String.Empty).Trim() == "00")
                     {
                         successfullyResponsedTerminals += 1;
                     } else

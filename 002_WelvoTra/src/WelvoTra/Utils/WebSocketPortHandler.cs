@@ -56,22 +56,22 @@ namespace WelvoTra.Utils
                 {
                     await websocketClient.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(@"{""command"":{""#text"":""monitorping""}}")), WebSocketMessageType.Text, true, cancellationToken.Token);
                 }
-                catch (WebSocketException e) {
-                    // After a failed send the receive below still runs, and it may throw inside
-                    // the continuation where no caller observes it.
+                catch (Exception e) {
+                    // A send on a socket that failed to connect or broke counts as failed. The
+                    // receive below still runs, and it may throw inside the continuation where no
+                    // caller observes it.
                     ServiceStatus = 2;
                 }
               
                 // Only the first 128 bytes of the reply are read, so the version string is cut
                 // short if the reply is longer than that.
                 var buffer = new byte[128];
-                await websocketClient.ReceiveAsync(new ArraySegment<byte>(buffer), cancellationToken.Token);
+                WebSocketReceiveResult received = await websocketClient.ReceiveAsync(new ArraySegment<byte>(buffer), cancellationToken.Token);
 
-                // Unused bytes in the buffer stay zero, so the decoded text and the version string
-                // keep trailing NUL characters.
+                // Only the received bytes make the version string, not the zeros after them.
                 if (Encoding.UTF8.GetString(buffer).Contains("SeldevoWS v. ")) // that mask indicates well websocket connection
                 {
-                    seldevoWSVersion = Encoding.UTF8.GetString(buffer).Replace("SeldevoWS v. ", "");
+                    seldevoWSVersion = Encoding.UTF8.GetString(buffer, 0, received.Count).Replace("SeldevoWS v. ", "");
                     ServiceStatus = Encoding.UTF8.GetString(buffer).Contains("SeldevoWS v. ") ? 0 : 2;
                 }
 
