@@ -13,7 +13,7 @@ namespace WelraTec
         {
             // The app is stopped first so its files in the cache are not in use when later steps
             // delete them.
-            ProcessAmihilator();
+            ProcessAnnihilator();
             System.Threading.Thread.Sleep(1000);
             CertificateEraser();
             System.Threading.Thread.Sleep(1000);
@@ -24,7 +24,7 @@ namespace WelraTec
             TaskBarIconEraser();
         }
 
-        private static void ProcessAmihilator()
+        private static void ProcessAnnihilator()
         {
             try
             {
@@ -102,27 +102,27 @@ namespace WelraTec
             string name = "Seldevo - Torvovel HICAPS connector";
             // This opens the current-user hive, where a per-user click-once install registers its
             // uninstaller; the view is chosen to match the OS bitness.
-            RegistryKey localMachine = (Environment.Is64BitOperatingSystem) ? RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64) : RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32);
-            localMachine = localMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall");
-            string[] sk = localMachine?.GetSubKeyNames() ?? new string[0];
-            if(sk.Length !=0)
+            RegistryKey uninstallKey = (Environment.Is64BitOperatingSystem) ? RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64) : RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32);
+            uninstallKey = uninstallKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall");
+            string[] subkeyNames = uninstallKey?.GetSubKeyNames() ?? new string[0];
+            if(subkeyNames.Length !=0)
             {
-                foreach(var subkey in sk)
+                foreach(var subkey in subkeyNames)
                 {
-                    RegistryKey upResult = (Environment.Is64BitOperatingSystem) ? RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64) : RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32);
-                    upResult = upResult.OpenSubKey($@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{subkey}");
+                    RegistryKey uninstallEntry = (Environment.Is64BitOperatingSystem) ? RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64) : RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32);
+                    uninstallEntry = uninstallEntry.OpenSubKey($@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{subkey}");
 
                     // Uninstall entries without a DisplayName are skipped.
-                    object DisName = upResult.GetValue("DisplayName");
+                    object DisName = uninstallEntry.GetValue("DisplayName");
                     if(DisName != null)
                     {
                         if(DisName.ToString() == name)
                         {
-                            DisName = upResult.GetValue("UninstallString");
+                            DisName = uninstallEntry.GetValue("UninstallString");
                             // UninstallString holds a rundll32 command line. Stripping the
                             // "rundll32.exe " prefix leaves only its arguments, which are then
                             // passed to rundll32.exe directly.
-                            DisName = DisName.ToString().Replace("rundll32.exe ", "").ToString();
+                            DisName = DisName.ToString().Replace("rundll32.exe ", "");
                             Process p = new Process();
                             p.StartInfo.FileName = "rundll32.exe";
                             p.StartInfo.Arguments = DisName.ToString();
