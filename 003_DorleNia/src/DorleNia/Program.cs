@@ -18,25 +18,25 @@ namespace DorleNia
         [Obsolete]
         static void Main()
         {
-            X509Certificate2 m_certificate = GetCertificate();
+            X509Certificate2 certificate = GetCertificate();
             int defaultPort = 11843;
             int FlashSocketServerListeningPort = GetPortFromTheRegistry(defaultPort);
-            var preparedSocketServer = new Seldevo.Net.FlashSocketServer(m_certificate, FlashSocketServerListeningPort);
+            var preparedSocketServer = new Seldevo.Net.FlashSocketServer(certificate, FlashSocketServerListeningPort);
             var preparedSocketThread = new Thread(preparedSocketServer.Listen) { Name = "SocketServer" };
-            checkForPortDupplicatesInTheSystem(preparedSocketThread, FlashSocketServerListeningPort);
+            checkForPortDuplicatesInTheSystem(preparedSocketThread, FlashSocketServerListeningPort);
         }
 
         [Obsolete]
         private static X509Certificate2 GetCertificate()
         {
             string CertificateSubject = "127.0.0.1";
-            X509Certificate2 m_certificate = Certificate.GetCertificateFromStore(StoreName.TrustedPublisher, StoreLocation.LocalMachine, CertificateSubject, "Torvovel CA");
-            if (m_certificate == null)
+            X509Certificate2 certificate = Certificate.GetCertificateFromStore(StoreName.TrustedPublisher, StoreLocation.LocalMachine, CertificateSubject, "Torvovel CA");
+            if (certificate == null)
             {
                 Certificate.SetupCertificate();
-                m_certificate = GetCertificate();
+                certificate = GetCertificate();
             }
-            return m_certificate;
+            return certificate;
         }
 
         private static int GetPortFromTheRegistry(int defaultPort)
@@ -56,12 +56,12 @@ namespace DorleNia
             else
             {
                 key = hklm.CreateSubKey(registryPath);
-                key.SetValue("Port", Convert.ToInt32(defaultPort));
+                key.SetValue("Port", defaultPort);
                 return defaultPort;
             }
         }
 
-        private static void checkForPortDupplicatesInTheSystem(Thread preparedSocketThread, int port)
+        private static void checkForPortDuplicatesInTheSystem(Thread preparedSocketThread, int port)
         {
             IPGlobalProperties ipGlobalProperties = IPGlobalProperties.GetIPGlobalProperties();
             IPEndPoint[] tcpListenerInfoArray = ipGlobalProperties.GetActiveTcpListeners();
