@@ -166,7 +166,7 @@ namespace Tests
                 ListBox terminals = (ListBox)form.Controls["ListOfAllTerminals"];
                 Control dialog = form.Controls["TerminalDialogWindow"];
                 Button test = (Button)form.Controls["TerminalTestButton"];
-                Button providers = (Button)form.Controls["ListOfAllpRovidersGetterButton"];
+                Button providers = (Button)form.Controls["ListOfAllProvidersGetterButton"];
 
                 ((Button)form.Controls["RefreshButton"]).PerformClick();
                 Assert.Equal(new object[] { "TERM0001", "TERM0002" }, terminals.Items.Cast<object>());

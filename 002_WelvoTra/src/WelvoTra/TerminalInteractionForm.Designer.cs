@@ -9,7 +9,7 @@ namespace WelvoTra
         private System.Windows.Forms.Label AvailableTerminalsLabel;
         private System.Windows.Forms.Button RefreshButton;
         private System.Windows.Forms.Button TerminalTestButton;
-        private System.Windows.Forms.Button ListOfAllpRovidersGetterButton;
+        private System.Windows.Forms.Button ListOfAllProvidersGetterButton;
 
         private System.ComponentModel.IContainer components = null;
 
@@ -35,7 +35,7 @@ namespace WelvoTra
             this.AvailableTerminalsLabel = new System.Windows.Forms.Label();
             this.RefreshButton = new System.Windows.Forms.Button();
             this.TerminalTestButton = new System.Windows.Forms.Button();
-            this.ListOfAllpRovidersGetterButton = new System.Windows.Forms.Button();
+            this.ListOfAllProvidersGetterButton = new System.Windows.Forms.Button();
             this.SuspendLayout();
             // 
             // TerminalDialogWindow
@@ -99,22 +99,22 @@ namespace WelvoTra
             this.TerminalTestButton.UseVisualStyleBackColor = true;
             this.TerminalTestButton.Click += new System.EventHandler(this.TerminalTestButton_Click);
             // 
-            // ListOfAllpRovidersGetterButton
+            // ListOfAllProvidersGetterButton
             // 
-            this.ListOfAllpRovidersGetterButton.Location = new System.Drawing.Point(276, 142);
-            this.ListOfAllpRovidersGetterButton.Name = "ListOfAllpRovidersGetterButton";
-            this.ListOfAllpRovidersGetterButton.Size = new System.Drawing.Size(81, 23);
-            this.ListOfAllpRovidersGetterButton.TabIndex = 12;
-            this.ListOfAllpRovidersGetterButton.Text = "Provider List";
-            this.ListOfAllpRovidersGetterButton.UseVisualStyleBackColor = true;
-            this.ListOfAllpRovidersGetterButton.Click += new System.EventHandler(this.ListOfAllpRovidersGetterButton_Click);
+            this.ListOfAllProvidersGetterButton.Location = new System.Drawing.Point(276, 142);
+            this.ListOfAllProvidersGetterButton.Name = "ListOfAllProvidersGetterButton";
+            this.ListOfAllProvidersGetterButton.Size = new System.Drawing.Size(81, 23);
+            this.ListOfAllProvidersGetterButton.TabIndex = 12;
+            this.ListOfAllProvidersGetterButton.Text = "Provider List";
+            this.ListOfAllProvidersGetterButton.UseVisualStyleBackColor = true;
+            this.ListOfAllProvidersGetterButton.Click += new System.EventHandler(this.ListOfAllProvidersGetterButton_Click);
             // 
             // TerminalInteractionForm
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(633, 247);
-            this.Controls.Add(this.ListOfAllpRovidersGetterButton);
+            this.Controls.Add(this.ListOfAllProvidersGetterButton);
             this.Controls.Add(this.TerminalTestButton);
             this.Controls.Add(this.RefreshButton);
             this.Controls.Add(this.AvailableTerminalsLabel);

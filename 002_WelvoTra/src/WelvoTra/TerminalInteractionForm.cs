@@ -72,7 +72,7 @@ namespace WelvoTra
 
         }
 
-        private void ListOfAllpRovidersGetterButton_Click(object sender, EventArgs e)
+        private void ListOfAllProvidersGetterButton_Click(object sender, EventArgs e)
         {
             if (ListOfAllTerminals.SelectedItem == null)
             {

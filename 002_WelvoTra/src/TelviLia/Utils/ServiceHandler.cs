@@ -82,10 +82,9 @@ namespace TelviLia.Utils
 
         public static bool IsServiceExists()
         {
-            // Compares the exact, case-sensitive name, duplicated from ServiceName, so both must
-            // change together.
+            // Compares the exact, case-sensitive name.
             var svc = ServiceController.GetServices()
-                .FirstOrDefault(s => s.ServiceName == "Seldevo ServiceApp");
+                .FirstOrDefault(s => s.ServiceName == ServiceName);
             if (svc == null)
                 return false;
             return true;

@@ -16,26 +16,23 @@ namespace WelvoTra.Utils
 
         public static string[] GetTerminalsList()
         {
-            string[] terminalsList = _hc.getTerminalList();
-            return terminalsList;
+            return _hc.getTerminalList();
         }
 
         public static HicapsConnectControl.HicapsConnectControl.TerminalTestResponse TerminalTest(string terminal)
         {
-            HicapsConnectControl.HicapsConnectControl.TerminalTestResponse tr;
             // Hides the control's own status window so the test reports only through this tool's
             // text box.
             _hc.DisplayStatusWindow(false);
-            tr = _hc.sendTerminalTest(terminal);
-            return tr;
+            return _hc.sendTerminalTest(terminal);
         }
 
         public static string GetAllProvidersList(string terminal)
         {
             // The selected terminal name is sent as the ServerUrl of the request.
-            HicapsConnectControl.HicapsConnectControl.AllProviderListRequest AllproviderListRequest = new HicapsConnectControl.HicapsConnectControl.AllProviderListRequest
+            HicapsConnectControl.HicapsConnectControl.AllProviderListRequest allProviderListRequest = new HicapsConnectControl.HicapsConnectControl.AllProviderListRequest
             { ServerUrl = terminal, PmsKey = PmsKey };
-            HicapsConnectControl.HicapsConnectControl.AllProviderListResponse response = _hc.sendAllProviderList(AllproviderListRequest);
+            HicapsConnectControl.HicapsConnectControl.AllProviderListResponse response = _hc.sendAllProviderList(allProviderListRequest);
             return parse(response);
         }
 

@@ -8,7 +8,7 @@ namespace WelvoTra.Utils
     internal class RightsManager
     {
         /// <summary>
-        /// Validates administrative rigts and returns true of false.
+        /// Validates administrative rights and returns true or false.
         /// </summary>
         public static bool IsUserAdministrator()
         {
@@ -26,15 +26,15 @@ namespace WelvoTra.Utils
             // Starts the same executable again so the new process runs the same program with
             // raised rights.
             string userProgram = Process.GetCurrentProcess().MainModule.FileName;
-            Process currentProcess = new Process();
-            currentProcess.StartInfo.FileName = userProgram;
-            currentProcess.StartInfo.UseShellExecute = true;
+            Process elevatedProcess = new Process();
+            elevatedProcess.StartInfo.FileName = userProgram;
+            elevatedProcess.StartInfo.UseShellExecute = true;
             // With UseShellExecute set to true, the "runas" verb makes Windows show the UAC
             // elevation prompt.
-            currentProcess.StartInfo.Verb = "runas";
+            elevatedProcess.StartInfo.Verb = "runas";
             try
             {
-                currentProcess.Start();
+                elevatedProcess.Start();
                 // The current instance exits only if Start succeeds. If the user declines UAC,
                 // Start throws, the exception is swallowed, and the unelevated instance keeps
                 // running.

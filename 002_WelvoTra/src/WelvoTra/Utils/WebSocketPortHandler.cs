@@ -17,7 +17,7 @@ namespace WelvoTra.Utils
         public static int ServiceStatus = 1;
         public static string seldevoWSVersion = "Not connected!";
         static ClientWebSocket websocketClient = new ClientWebSocket();
-        static CancellationTokenSource cancellationToken = new CancellationTokenSource();
+        static CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
         static Task connection = null;
 
         public static void pingSeldevoWS(string port)
@@ -29,20 +29,18 @@ namespace WelvoTra.Utils
             if (websocketClient.State == WebSocketState.Closed || websocketClient.State == WebSocketState.Aborted)
             {
                 websocketClient = new ClientWebSocket();
-                cancellationToken = new CancellationTokenSource();
-                connection = null;
-                connection = websocketClient.ConnectAsync(new Uri("wss://localhost:" + port), cancellationToken.Token);
+                cancellationTokenSource = new CancellationTokenSource();
+                connection = websocketClient.ConnectAsync(new Uri("wss://localhost:" + port), cancellationTokenSource.Token);
             }
             else if (websocketClient.State == WebSocketState.None)
             {
                 // A fresh client in state None can still be connected in place.
-                connection = websocketClient.ConnectAsync(new Uri("wss://localhost:" + port), cancellationToken.Token);
+                connection = websocketClient.ConnectAsync(new Uri("wss://localhost:" + port), cancellationTokenSource.Token);
             } else if (connection == null)
             {
                 websocketClient = new ClientWebSocket();
-                cancellationToken = new CancellationTokenSource();
-                connection = null;
-                connection = websocketClient.ConnectAsync(new Uri("wss://localhost:" + port), cancellationToken.Token);
+                cancellationTokenSource = new CancellationTokenSource();
+                connection = websocketClient.ConnectAsync(new Uri("wss://localhost:" + port), cancellationTokenSource.Token);
             }
 
 
@@ -54,7 +52,7 @@ namespace WelvoTra.Utils
 
                 try
                 {
-                    await websocketClient.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(@"{""command"":{""#text"":""monitorping""}}")), WebSocketMessageType.Text, true, cancellationToken.Token);
+                    await websocketClient.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(@"{""command"":{""#text"":""monitorping""}}")), WebSocketMessageType.Text, true, cancellationTokenSource.Token);
                 }
                 catch (Exception e) {
                     // A send on a socket that failed to connect or broke counts as failed. The
@@ -66,13 +64,13 @@ namespace WelvoTra.Utils
                 // Only the first 128 bytes of the reply are read, so the version string is cut
                 // short if the reply is longer than that.
                 var buffer = new byte[128];
-                WebSocketReceiveResult received = await websocketClient.ReceiveAsync(new ArraySegment<byte>(buffer), cancellationToken.Token);
+                WebSocketReceiveResult received = await websocketClient.ReceiveAsync(new ArraySegment<byte>(buffer), cancellationTokenSource.Token);
 
                 // Only the received bytes make the version string, not the zeros after them.
                 if (Encoding.UTF8.GetString(buffer).Contains("SeldevoWS v. ")) // that mask indicates well websocket connection
                 {
                     seldevoWSVersion = Encoding.UTF8.GetString(buffer, 0, received.Count).Replace("SeldevoWS v. ", "");
-                    ServiceStatus = Encoding.UTF8.GetString(buffer).Contains("SeldevoWS v. ") ? 0 : 2;
+                    ServiceStatus = 0;
                 }
 
              
