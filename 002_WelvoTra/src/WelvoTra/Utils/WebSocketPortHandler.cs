@@ -67,9 +67,10 @@ namespace WelvoTra.Utils
                 WebSocketReceiveResult received = await websocketClient.ReceiveAsync(new ArraySegment<byte>(buffer), cancellationTokenSource.Token);
 
                 // Only the received bytes make the version string, not the zeros after them.
-                if (Encoding.UTF8.GetString(buffer).Contains("SeldevoWS v. ")) // that mask indicates well websocket connection
+                string reply = Encoding.UTF8.GetString(buffer, 0, received.Count);
+                if (reply.Contains("SeldevoWS v. ")) // that mask indicates well websocket connection
                 {
-                    seldevoWSVersion = Encoding.UTF8.GetString(buffer, 0, received.Count).Replace("SeldevoWS v. ", "");
+                    seldevoWSVersion = reply.Replace("SeldevoWS v. ", "");
                     ServiceStatus = 0;
                 }
 
